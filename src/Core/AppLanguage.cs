@@ -1,0 +1,8 @@
+namespace PelviLio.Core
+{
+    public enum AppLanguage
+    {
+        Korean = 0,
+        Chinese = 1,
+    }
+}
