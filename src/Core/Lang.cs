@@ -3,11 +3,9 @@ using System.Text.Json;
 
 namespace PelviLio.Core;
 
-public enum AppLanguage { Korean, Chinese }
-
 public static partial class Lang
 {
-    private static readonly string SettingsPath = Path.Combine(
+    internal static readonly string SettingsPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "LANDATIX-Dedicated", "settings.json");
     private static AppLanguage _current = AppLanguage.Korean;
@@ -58,6 +56,10 @@ public static partial class Lang
 
     public static void Toggle() =>
         Current = IsKo ? AppLanguage.Chinese : AppLanguage.Korean;
+
+    // 按当前语言取文本; 表中没有的键原样返回
+    public static string T(string key) =>
+        Strings.TryGetValue(key, out var s) ? s[IsKo ? 0 : 1] : key;
 
     private static readonly Dictionary<string, string[]> Strings = new()
     {

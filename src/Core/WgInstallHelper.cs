@@ -116,6 +116,64 @@ public static class WgInstallHelper
         return await Task.Run(() => InstallSilent(msi));
     }
 
+    // 隧道配置: 与 wstunnel 的 tools/ logs/ 同在 LocalApplicationData\DALTAVIO, 文件名即隧道名 DALTAVIO
+    public static readonly string ConfPath = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DALTAVIO", "DALTAVIO.conf");
+
+    // 写入登录下发的配置, 在 [Peer] 下加上指向本地 wstunnel 的 Endpoint
+    public static string WriteConf(string wgConf, int localPort)
+    {
+        var lines = wgConf.Replace("\r", "").Split('\n').ToList();
+        var peer = lines.FindIndex(l => l.Trim().Equals("[Peer]", StringComparison.OrdinalIgnoreCase));
+        lines.Insert(peer + 1, $"Endpoint = 127.0.0.1:{localPort}");
+        Directory.CreateDirectory(Path.GetDirectoryName(ConfPath)!);
+        File.WriteAllText(ConfPath, string.Join("\r\n", lines));
+        return ConfPath;
+    }
+
+    // 取 [Interface] 段的 DNS 值 (供 DnsRedirectGuard.Apply)
+    public static string InterfaceDns(string wgConf)
+    {
+        bool inInterface = false;
+        foreach (var raw in wgConf.Split('\n'))
+        {
+            var l = raw.Trim();
+            if (l.StartsWith('[')) inInterface = l.Equals("[Interface]", StringComparison.OrdinalIgnoreCase);
+            var kv = l.Split('=', 2);
+            if (inInterface && kv.Length == 2 && kv[0].Trim().Equals("DNS", StringComparison.OrdinalIgnoreCase))
+                return kv[1].Trim();
+        }
+        return "";
+    }
+
+    public static (bool ok, string msg) InstallTunnel(string confPath) =>
+        RunWireGuard($"/installtunnelservice \"{confPath}\"");
+
+    public static (bool ok, string msg) UninstallTunnel() =>
+        RunWireGuard("/uninstalltunnelservice DALTAVIO");
+
+    private static (bool ok, string msg) RunWireGuard(string args, int timeoutMs = 30000)
+    {
+        try
+        {
+            using var p = Process.Start(new ProcessStartInfo(WgExe, args)
+            {
+                UseShellExecute = false,
+                CreateNoWindow = true
+            });
+            if (p == null) return (false, "无法启动 wireguard.exe");
+            if (!p.WaitForExit(timeoutMs))
+            {
+                try { p.Kill(true); } catch { }
+                return (false, $"wireguard {args} 超时");
+            }
+            return p.ExitCode == 0
+                ? (true, $"wireguard {args} 完成")
+                : (false, $"wireguard {args} 失败 (代码 {p.ExitCode})");
+        }
+        catch (Exception e) { return (false, $"wireguard {args} 失败: {e.Message}"); }
+    }
+
     private static async Task<string?> DownloadMsiAsync()
     {
         var dest = Path.Combine(Path.GetTempPath(), "daltavio-wireguard-amd64-0.5.3.msi");
