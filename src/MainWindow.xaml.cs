@@ -214,13 +214,19 @@ public partial class MainWindow : Window
     // 看门狗: wstunnel 掉线 → 自动重连(端口变了就改写 Endpoint 重装隧道), 或断开
     private async void Watchdog_Tick(object? sender, EventArgs e)
     {
-        if (_reviving || !_connected || WssTunnel.IsProcessAlive()) return;
-        Log(WssTunnel.DescribeDeath());
-        if (AutoReconnectBox.IsChecked != true)
+        if (_reviving || !_connected) return;
+        // 进程活着且隧道已指向它的端口 → 正常; 活着但端口未对上 = 上次重装失败, 本轮重试
+        var alive = WssTunnel.IsProcessAlive();
+        if (alive && WssTunnel.LocalPort == _confPort) return;
+        if (!alive)
         {
-            await DisconnectAsync();
-            SetStatus("ConnFail");
-            return;
+            Log(WssTunnel.DescribeDeath());
+            if (AutoReconnectBox.IsChecked != true)
+            {
+                await DisconnectAsync();
+                SetStatus("ConnFail");
+                return;
+            }
         }
         _reviving = true;
         SetStatus("AutoReconnecting");

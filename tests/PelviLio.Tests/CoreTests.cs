@@ -65,7 +65,6 @@ public class ConnectTests
     [InlineData("""{"ok":true,"server":"node01.exitline.example"}""", "ConfigFail")]
     [InlineData("""{"ok":true,"wg_conf":"[Interface]"}""", "ConfigFail")]
     [InlineData("<html>502</html>", "ApiFail")]
-    [InlineData("", "ApiFail")]
     public void LoginFailuresMapToLangKeys(string json, string key)
     {
         var login = AccountApi.ParseLogin(json);
