@@ -69,7 +69,7 @@ public partial class MainWindow : Window
     private void ShowInfo()
     {
         var l = _connected ? _login : null;
-        IpValue.Text = l == null ? "" : HostDisplay.ToIp(l.Ip ?? "");
+        IpValue.Text = l?.Ip ?? "";
         DaysValue.Text = l == null ? "" : l.DaysLeft + Lang.T("DaysUnit");
         ExpireValue.Text = l?.Expire ?? "";
         ProtocolValue.Text = l == null ? "" : "WireGuard + WSS";
@@ -125,6 +125,7 @@ public partial class MainWindow : Window
             var login = await AccountApi.LoginAsync(u, p);
             ct.ThrowIfCancellationRequested();
             if (!login.Ok) { SetStatus(login.Error!); return; }
+            login.Ip = HostDisplay.ToIp(login.Ip ?? "");   // 只解析一次, 计时器每秒刷新信息栏
             _login = login;
             ServerBox.Text = HostDisplay.ToIp(login.Server!);
 
