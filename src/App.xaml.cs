@@ -40,6 +40,7 @@ namespace PelviLio
             catch (Exception ex)
             {
                 HandleFatal("主窗口创建失败", ex);
+                Shutdown(1);   // 没有主窗口, OnMainWindowClose 永远不会触发
             }
         }
 

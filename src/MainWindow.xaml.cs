@@ -80,7 +80,8 @@ public partial class MainWindow : Window
             "pc_fixed" => "ModePcFixed",
             _ => l.Mode ?? "",
         });
-        TimeValue.Text = l == null ? "" : (DateTime.Now - _since).ToString(@"hh\:mm\:ss");
+        var up = DateTime.Now - _since;
+        TimeValue.Text = l == null ? "" : $"{(int)up.TotalHours:00}:{up:mm\\:ss}";
     }
 
     private void SetStatus(string key, string extra = "")
@@ -187,6 +188,7 @@ public partial class MainWindow : Window
         _watchdog.Stop();
         ConnectButton.IsEnabled = false;
         SetStatus("Disconnecting");
+        while (_reviving) await Task.Delay(100);   // 等看门狗的重装做完, 否则它会在拆除之后再装回隧道
         await TeardownAsync();
         ConnectButton.IsEnabled = true;
         SetStatus("Disconnected");

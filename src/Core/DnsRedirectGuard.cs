@@ -135,7 +135,7 @@ foreach ($n in $names) {
   if (Get-NetFirewallRule -DisplayName $n -EA SilentlyContinue) { $hit = $true; break }
 }
 if (-not $hit) {
-  foreach ($ip in @('8.8.8.8','8.8.4.4','1.1.1.1','1.0.0.1','114.114.114.114','223.5.5.5')) {
+  foreach ($ip in @('8.8.8.8','8.8.4.4','1.1.1.1','1.0.0.1','114.114.114.114','223.5.5.5','10.0.2.2')) {
     if (Get-NetIPAddress -IPAddress $ip -AddressFamily IPv4 -EA SilentlyContinue) { $hit = $true; break }
   }
 }
@@ -210,6 +210,8 @@ if ($hit) { '1' } else { '0' }
                 sb.AppendLine($"    New-NetIPAddress -IPAddress '{ip}' -PrefixLength 32 -InterfaceIndex $lo.InterfaceIndex -EA SilentlyContinue | Out-Null");
                 sb.AppendLine("  }");
             }
+            // 已成上游的 IP: 卸下上次挂到环回上的, 否则转发会打回本机
+            else sb.AppendLine($"  Get-NetIPAddress -IPAddress '{ip}' -InterfaceIndex $lo.InterfaceIndex -AddressFamily IPv4 -EA SilentlyContinue | Remove-NetIPAddress -Confirm:$false -EA SilentlyContinue");
         sb.AppendLine("}");
 
         foreach (var r in FwRuleNames)

@@ -10,6 +10,7 @@ namespace PelviLio.Core;
 public static class WssTunnel
 {
     private static readonly object Gate = new();
+    private static readonly object LogGate = new();   // stdout / stderr 各自线程回调, 追加日志须串行
     private static Process? _proc;
     private static StreamWriter? _stdinKeepAlive;
     private static string?  _logPath;
@@ -85,7 +86,7 @@ public static class WssTunnel
                 Arguments = $"-xzf \"{tgz}\" -C \"{outDir}\"",
                 UseShellExecute = false, CreateNoWindow = true
             };
-            Process.Start(tar)?.WaitForExit(60000);
+            using (var tarProc = Process.Start(tar)) tarProc?.WaitForExit(60000);
 
             var exes = Directory.GetFiles(outDir, "wstunnel.exe", SearchOption.AllDirectories);
             if (exes.Length == 0) return (false, "wstunnel 压缩包内未找到 exe");
@@ -241,6 +242,7 @@ public static class WssTunnel
                 _proc.Kill(entireProcessTree: true);
                 _proc.WaitForExit(3000);
             }
+            _proc?.Dispose();
         }
         catch { }
         _proc = null;
@@ -251,6 +253,7 @@ public static class WssTunnel
             foreach (var p in Process.GetProcessesByName("wstunnel"))
             {
                 try { p.Kill(entireProcessTree: true); } catch { }
+                p.Dispose();
             }
         }
         catch { }
@@ -262,7 +265,7 @@ public static class WssTunnel
     private static void AppendLogLine(string? line)
     {
         if (string.IsNullOrEmpty(line)) return;
-        try { File.AppendAllText(LogPath, line + Environment.NewLine, System.Text.Encoding.UTF8); } catch { }
+        try { lock (LogGate) File.AppendAllText(LogPath, line + Environment.NewLine, System.Text.Encoding.UTF8); } catch { }
     }
 
     /// <summary>取日志最后几行(拼成一行,供写进状态/提示)</summary>
