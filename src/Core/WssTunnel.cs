@@ -242,9 +242,9 @@ public static class WssTunnel
                 _proc.Kill(entireProcessTree: true);
                 _proc.WaitForExit(3000);
             }
-            _proc?.Dispose();
         }
         catch { }
+        _proc?.Dispose();
         _proc = null;
 
         // 清掉可能残留的 wstunnel.exe (上次异常退出的子孙进程)
