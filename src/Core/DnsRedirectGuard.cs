@@ -275,7 +275,7 @@ Get-NetAdapter -EA SilentlyContinue | Where-Object {
             {
                 var bindIp = IPAddress.Parse(ipStr);
                 var sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+                sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 sock.Bind(new IPEndPoint(bindIp, 53));
                 Listeners.Add(sock);
                 var sockCopy = sock;
