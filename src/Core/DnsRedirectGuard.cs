@@ -278,8 +278,7 @@ Get-NetAdapter -EA SilentlyContinue | Where-Object {
                 sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 sock.Bind(new IPEndPoint(bindIp, 53));
                 Listeners.Add(sock);
-                var sockCopy = sock;
-                Task.Run(() => RecvLoop(sockCopy, ct), ct);
+                Task.Run(() => RecvLoop(sock, ct), ct);
             }
             catch { }   // 某 IP 绑定失败：跳过它，其它照常
         }
@@ -300,8 +299,8 @@ Get-NetAdapter -EA SilentlyContinue | Where-Object {
                 var q = new byte[n];
                 Buffer.BlockCopy(buf, 0, q, 0, n);
                 var client = (IPEndPoint)remote;
-                var sendSock = sock;   // 回发仍走收到这个包的那个监听 socket
-                ThreadPool.QueueUserWorkItem(_ => ForwardAndReply(sendSock, q, client));
+                // 回发仍走收到这个包的那个监听 socket
+                ThreadPool.QueueUserWorkItem(_ => ForwardAndReply(sock, q, client));
             }
             catch (SocketException) { if (ct.IsCancellationRequested) break; Thread.Sleep(10); }
             catch (ObjectDisposedException) { break; }   // Dispose 时 Close 了 socket → 干净退出循环

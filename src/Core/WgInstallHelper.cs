@@ -110,8 +110,7 @@ public static class WgInstallHelper
         var msi = FindBundledMsi();
         if (msi == null)
         {
-            var dl = await DownloadMsiAsync();
-            msi = dl;
+            msi = await DownloadMsiAsync();
         }
         return await Task.Run(() => InstallSilent(msi));
     }

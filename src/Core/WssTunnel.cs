@@ -24,8 +24,7 @@ public static class WssTunnel
     public static int    LastExitCode { get; private set; } = -1;
 
     public static string BinPath => Path.Combine(
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DALTAVIO", "tools"),
-        "wstunnel.exe");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DALTAVIO", "tools", "wstunnel.exe");
 
     /// <summary>wstunnel 标准输出/错误日志(崩溃时能在这里看到原因)。</summary>
     private static string LogPath
@@ -221,7 +220,7 @@ public static class WssTunnel
             if (_proc != null && !_proc.HasExited) return "alive";
             int code = LastExitCode;
             try { if (_proc != null) code = _proc.ExitCode; } catch { }
-            string tail = TrimErr(string.IsNullOrEmpty(LastError) ? TailLog(6) : LastError!);
+            string tail = TrimErr(string.IsNullOrEmpty(LastError) ? TailLog(6) : LastError);
             return $"dead exit={code}" + (string.IsNullOrEmpty(tail) ? "" : " " + tail);
         }
     }
