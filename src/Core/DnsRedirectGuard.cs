@@ -56,7 +56,7 @@ internal static class DnsRedirectGuard
     public static void Apply(string tunnelDnsCsv)
     {
         var upstreams = ParseDnsList(tunnelDnsCsv);
-        if (upstreams.Length == 0) return;   // 没有可延展的 DNS：不做任何事，绝不断网
+        if (upstreams.Length == 0) return;   // 没有可用的 DNS：不做任何事，绝不断网
 
         lock (Sync)
         {
